@@ -16,6 +16,12 @@ namespace SacdForge.Core
         {
         }
 
+        /// <summary>Initialises the default output device at the given rate.</summary>
+        public void Initialize(int frequency)
+        {
+            Bass.Init(-1, frequency);
+        }
+
         public void Play(string filePath)
         {
             // Stop first so the previous stream is freed before _stream is overwritten; otherwise

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 
 namespace SacdForge.Core
 {
@@ -31,5 +33,20 @@ namespace SacdForge.Core
         public string Title { get; set; } = "Unknown Album";
         public string Artist { get; set; } = "Unknown Artist";
         public Dictionary<int, string> TrackNames { get; set; } = new();
+
+        /// <summary>
+        /// Writes the album's .alb: an [Album] section and a [Track] section with a line
+        /// "=file name,track name" per track, the file name being the one extraction gives it.
+        /// </summary>
+        public void GenerateAlbFiles(string albPath)
+        {
+            string? folder = Path.GetDirectoryName(albPath);
+            if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
+
+            var lines = new List<string> { "[Album]", $"Title={Title}", $"Artist={Artist}", "", "[Track]" };
+            foreach (var track in TrackNames.OrderBy(t => t.Key))
+                lines.Add($"={AlbTaskManager.TrackFileName(track.Key, StereoTrackCount > 0)},{track.Value}");
+            File.WriteAllLines(albPath, lines);
+        }
     }
 }

@@ -70,15 +70,7 @@ namespace SacdForge.GUI
         internal ProgressBar MasterProgress = null!;
         internal TextBlock TxtProgressDetail = null!;
         internal UniformGrid TrackGrid = null!;
-
-        /// <summary>
-        /// Everything is built in code, so the named fields above are filled in as soon as this
-        /// constructor returns.
-        /// </summary>
-        public MainWindow()
-        {
-            InitializeComponent();
-        }
+        internal Border MulticolorBar = null!;
 
         /// <summary>
         /// Styles are added before Content is set, so the built controls already match them when
@@ -846,6 +838,16 @@ namespace SacdForge.GUI
                 Child = SpectrumGrid
             }, "VisualizerCard");
             playback.Children.Add(VisualizerCard);
+
+            // A thin bar under the spectrum card that a preview lights up.
+            MulticolorBar = Named(scope, new Border
+            {
+                Height = 3,
+                VerticalAlignment = VerticalAlignment.Bottom,
+                Background = Hex("#D4AF37"),
+                Opacity = 0
+            }, "MulticolorBar");
+            playback.Children.Add(MulticolorBar);
 
             var vinylPanel = new StackPanel
             {

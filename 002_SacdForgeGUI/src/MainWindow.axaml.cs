@@ -50,6 +50,11 @@ public partial class MainWindow : Window
     private double _elapsedSeconds = 0.0;
     private DispatcherTimer _vinylTimer;
     private Button? _currentPlayingButton;
+    private int _currentPreviewTrackNum;
+    private CancellationTokenSource? _currentPreviewCts;
+
+    /// <summary>The duration, in seconds, that the last preview's .alb gave its first track.</summary>
+    public static double InitialDuration;
 
     [SupportedOSPlatform("windows")]
     public MainWindow()
@@ -142,6 +147,15 @@ public partial class MainWindow : Window
                     }
                 }
             }
+        };
+        // Playback progress: time, arc, and the stop at the end of the track.
+        _progressTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
+        _progressTimer.Tick += (s, e) =>
+        {
+            _elapsedSeconds = _playerService.GetCurrentPosition();
+            TxtPlaybackTime.Text = TimeSpan.FromSeconds(_elapsedSeconds).ToString(@"mm\:ss");
+            ArcProgress.SweepAngle = _totalDuration > 0 ? Math.Min(360, 360 * _elapsedSeconds / _totalDuration) : 0;
+            if (_elapsedSeconds >= _totalDuration) StopCurrentPlayback();
         };
         // ==========================================
         // ⚡ 黑胶唱片自转时钟：20ms 节拍

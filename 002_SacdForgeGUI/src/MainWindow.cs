@@ -91,43 +91,7 @@ namespace SacdForge.GUI
                             catch { trackDuration = 0; }
                         }
 
-                        var btn = new Avalonia.Controls.Button
-                        {
-                            Content = "▶",
-                            Classes = { "TrackPlay" },
-                            FontSize = 14,
-                            Foreground = SolidColorBrush.Parse("#E0E0E0"),
-                            Background = Avalonia.Media.Brushes.Transparent,
-                            BorderThickness = new Thickness(0),
-                            Cursor = new Cursor(StandardCursorType.Hand),
-                            Tag = new TrackInfo { Number = trackNum, Duration = trackDuration },
-                            Margin = new Thickness(0, 0, 15, 0),
-                            VerticalAlignment = VerticalAlignment.Center
-                        };
-                        btn.Click += OnPreviewFileClicked; 
-
-                        var infoStack = new StackPanel { Spacing = 5, VerticalAlignment = VerticalAlignment.Center };
-                        var nameText = new TextBlock
-                        {
-                            Text = $"{trackNum:D2} | {name}",
-                            Classes = { "TrackName" },
-                            Foreground = SolidColorBrush.Parse("#E0E0E0"), 
-                            FontSize = 16, 
-                            FontWeight = FontWeight.SemiBold,
-                            VerticalAlignment = VerticalAlignment.Center
-                        };
-                        infoStack.Children.Add(nameText);
-
-                        var rowGrid = new Grid { Margin = new Thickness(15, 10) };
-                        rowGrid.Classes.Add("TrackRow");
-                        rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-                        rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
-                        Grid.SetColumn(btn, 0); 
-                        Grid.SetColumn(infoStack, 1);
-                        rowGrid.Children.Add(btn); 
-                        rowGrid.Children.Add(infoStack); 
-
-                        TrackGrid.Children.Add(rowGrid);
+                        AddTrackRow(new TrackInfo { Number = trackNum, Duration = trackDuration }, $"{trackNum:D2} | {name}");
                     }
                 }
             }
@@ -176,6 +140,72 @@ namespace SacdForge.GUI
         }
 
         // --- Helpers ---
+
+        /// <summary>One track row in TrackGrid: a ▶ button carrying the row's TrackInfo, and its name.</summary>
+        private void AddTrackRow(TrackInfo info, string text)
+        {
+            var btn = new Avalonia.Controls.Button
+            {
+                Content = "▶",
+                Classes = { "TrackPlay" },
+                FontSize = 14,
+                Foreground = SolidColorBrush.Parse("#E0E0E0"),
+                Background = Avalonia.Media.Brushes.Transparent,
+                BorderThickness = new Thickness(0),
+                Cursor = new Cursor(StandardCursorType.Hand),
+                Tag = info,
+                Margin = new Thickness(0, 0, 15, 0),
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            btn.Click += OnPreviewFileClicked; 
+
+            var infoStack = new StackPanel { Spacing = 5, VerticalAlignment = VerticalAlignment.Center };
+            var nameText = new TextBlock
+            {
+                Text = text,
+                Classes = { "TrackName" },
+                Foreground = SolidColorBrush.Parse("#E0E0E0"), 
+                FontSize = 16, 
+                FontWeight = FontWeight.SemiBold,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            infoStack.Children.Add(nameText);
+
+            var rowGrid = new Grid { Margin = new Thickness(15, 10) };
+            rowGrid.Classes.Add("TrackRow");
+            rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
+            Grid.SetColumn(btn, 0); 
+            Grid.SetColumn(infoStack, 1);
+            rowGrid.Children.Add(btn); 
+            rowGrid.Children.Add(infoStack); 
+
+            TrackGrid.Children.Add(rowGrid);
+        }
+
+        /// <summary>One row per queued file, each ▶ previewing the file itself.</summary>
+        private void PopulateFileList(List<string> files)
+        {
+            TrackGrid.Children.Clear();
+            for (int i = 0; i < files.Count; i++)
+                AddTrackRow(new TrackInfo { Number = i + 1, FilePath = files[i] }, $"{i + 1:D2} | {Path.GetFileName(files[i])}");
+        }
+
+        /// <summary>The window's text for the key in the current language, formatted with args; null when absent.</summary>
+        private string? GetText(string key, params object[] args)
+        {
+            if (!Resources.TryGetResource(key, null, out var value) || value is not string text) return null;
+            return args.Length > 0 ? string.Format(text, args) : text;
+        }
+
+        private void ShowError(string message)
+        {
+            TxtStatus.Text = message;
+            TxtStatus.Foreground = Brushes.Tomato;
+        }
+
+        /// <summary>The seconds of the last [h:]m:ss[.ff] time in the line, 0 when there is none.</summary>
+        public static double GetFFmpegDurationFromLine(string line) => AlbTaskManager.ParseTimeSeconds(line);
 
 private async void OpenPickerAndLoad(string ext, bool isFlac)
 {
@@ -241,12 +271,25 @@ private void StopCurrentPlayback()
         _currentPlayingButton.IsEnabled = true; // 解锁按钮
     }
     _currentPlayingButton = null;
+    _currentPreviewCts?.Dispose();
+    _currentPreviewCts = null;
+    _currentPreviewTrackNum = 0;
     
     if (TxtStatus != null) 
         TxtStatus.Text = GetText("Status_PreviewStopped");
         
     if (BtnHomePlayback != null) BtnHomePlayback.IsVisible = false;
 }
+
+private void RestoreButtonState(Avalonia.Controls.Button btn, int trackNumber)
+{
+    btn.Content = "▶";
+    btn.IsEnabled = true;
+    btn.Cursor = new Cursor(StandardCursorType.Hand);
+    btn.Foreground = SolidColorBrush.Parse("#E0E0E0");
+}
+
+private void OnHomePlaybackStopClicked(object? sender, RoutedEventArgs e) => StopCurrentPlayback();
 
 private async Task<double> GetAudioDuration(string filePath)
 {
@@ -312,7 +355,7 @@ private async void OnPreviewFileClicked(object? sender, RoutedEventArgs e)
     } catch { }
 
     // 🚀 标准化子路径：如 "previews/T07"
-    string currentTrackSubpath = Path.Combine("previews", $"T{trackInfo.Number:D2}");
+    string currentTrackSubpath = Path.Combine(emptyOutDir, "previews", $"T{trackInfo.Number:D2}");
     string AlbConfigPath = Path.Combine(currentTrackSubpath, "config.alb");
     
     // 2. 提前注入：切播瞬间先生成 .alb 配置
@@ -322,7 +365,7 @@ private async void OnPreviewFileClicked(object? sender, RoutedEventArgs e)
     }
 
     // 3. 扫描 .alb 内容并获取时长
-    string actualFilePath = string.Empty;
+    string actualFilePath = trackInfo.FilePath ?? string.Empty;
 
     // The .alb config is scanned for the first "=" entry under [Track]; if it names a .dsf or
     // .dff, that file under the preview folder is played directly.
@@ -368,7 +411,7 @@ private async void OnPreviewFileClicked(object? sender, RoutedEventArgs e)
    if (actualFilePath.Length < 4 || !File.Exists(actualFilePath)) {
         // 🛑 不调用 SplitExtractor 或 FLAC.exe！
         // 直接通过 PreviewTask 生成【WAV】预览，保证 UI 绝对秒出
-        await albmgr.PreviewTask(_currentDiscInfo, _currentFilePath, emptyOutDir, trackInfo.Number, "wav");
+        await albmgr.PreviewTask(_currentAlbumInfo, _currentFilePath, emptyOutDir, trackInfo.Number, "wav");
         actualFilePath = Path.Combine(emptyOutDir, "previews", $"T{trackInfo.Number:D2}.wav");
     }
 
@@ -379,6 +422,10 @@ private async void OnPreviewFileClicked(object? sender, RoutedEventArgs e)
         });
         return;
     }
+
+    // Read while the file is sure to exist: stopping clears the preview folder in the background.
+    if (Bass.CurrentDevice == -1) _playerService.Initialize(192000);
+    _totalDuration = await GetAudioDuration(actualFilePath);
 
     // Stopping happens only after the new preview file exists, so a failed preview leaves the
     // current one playing.
@@ -401,11 +448,7 @@ private async void OnPreviewFileClicked(object? sender, RoutedEventArgs e)
     Bass.Free();
     _playerService.Initialize(192000);
 
-    string ext = Path.GetExtension(actualFilePath).ToLower();
-    if (ext == ".dsf" || ext == ".dff") 
-        _playerService.PlayDsdFile(actualFilePath, true); 
-    else 
-        _playerService.PlayPcmFile(actualFilePath, true); 
+    _playerService.Play(actualFilePath);
 
     await Dispatcher.UIThread.InvokeAsync(() => {
         btn.Content = "||";       
@@ -553,7 +596,7 @@ private void ClearOldPreviewCache(int currentTrackNum)
                 
                 // Tracker keys are row numbers starting at 1 and match the keys in ui, which
                 // UpdateUiFromTrackers relies on to find each row's controls.
-                dict[i] = new ExtractionTaskInfo { TrackNumber = i, TrackName = trackName, Status = "Waiting..." };
+                dict[i] = new ExtractionTaskInfo { TrackNumber = i, TrackName = trackName, Status = "Waiting...", SourcePath = isCdda ? null : _selectedFiles![i - 1] };
                 
                 var container = new StackPanel { Spacing = 5, Margin = new Thickness(15, 8) };
                 
@@ -585,9 +628,10 @@ private void ClearOldPreviewCache(int currentTrackNum)
                 TrackGrid.Children.Add(container);
                 ui[i] = (pb, statusText);
             }
+            ProgressArea.IsVisible = true;
         }
 
-        private async void StartProcessing(bool extractStereo, bool extractMulti)
+        private async void StartProcessing(bool exportStereo, bool exportMulti)
         {
             // A second press while a run is active acts as Stop: it only cancels the token and
             // returns, leaving cleanup to the finally block of ExecuteExtractionTask.
@@ -601,7 +645,8 @@ private void ClearOldPreviewCache(int currentTrackNum)
             var trackerDictionary = new ConcurrentDictionary<int, ExtractionTaskInfo>();
             var uiElements = new Dictionary<int, (ProgressBar, TextBlock)>();
 
-            PrepareProcessingUi(extractStereo, extractMulti, trackerDictionary, uiElements);
+            PrepareProcessingUi(exportStereo, exportMulti, trackerDictionary, uiElements);
+            UpdateButtonsState(false);
             await ExecuteExtractionTask(async (cancelToken) =>
             {
                 var isoPath = _currentFilePath;
@@ -627,11 +672,12 @@ private void ClearOldPreviewCache(int currentTrackNum)
                     if (isoPath != null)
                     {
                         string modeStr;
-                        if (extractStereo && extractMulti) modeStr = "all";
-                        else if (extractStereo) modeStr = "stereo";
+                        if (exportStereo && exportMulti) modeStr = "all";
+                        else if (exportStereo) modeStr = "stereo";
                         else modeStr = "multich";
                         
-                        string outDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "SACD_Extract");
+                        string outDir = !string.IsNullOrEmpty(_customOutputDir) ? _customOutputDir
+                            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "SACD_Extract");
                         try 
                         { 
                             if (!Directory.Exists(outDir)) 
@@ -648,8 +694,8 @@ private void ClearOldPreviewCache(int currentTrackNum)
                         var flacTask = await albmgr.ProcessFlacPostProcessAsync(
                             trackerDictionary, 
                             maxConcurrencyPerTask, 
-                            extractStereo, 
-                            extractMulti, 
+                            exportStereo, 
+                            exportMulti, 
                             cancelToken);
                         
                         lock (exitCodeBag) exitCodeBag.Add((uint)flacTask.exitCode);
@@ -685,6 +731,7 @@ private void ClearOldPreviewCache(int currentTrackNum)
                     // firing until collected.
                     dashboardTimer.Dispose();
                 });
+                UpdateUiFromTrackers(trackerDictionary, uiElements);
 
                 // Any non-zero exit code from any track, FLAC or remux, raises a single error
                 // message for the whole run.
