@@ -662,8 +662,7 @@ public partial class MainWindow : Window
             if (!Directory.Exists(_customOutputDir)) Directory.CreateDirectory(_customOutputDir);
             Process.Start(new ProcessStartInfo
             {
-                FileName = "explorer.exe",
-                Arguments = $"\"{_customOutputDir}\"",
+                FileName = _customOutputDir,
                 UseShellExecute = true
             });
         }

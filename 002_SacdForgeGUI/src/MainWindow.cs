@@ -470,6 +470,7 @@ private async void OnPreviewFileClicked(object? sender, RoutedEventArgs e)
         _progressTimer.Start(); 
         
         TxtStatus.Text = $"{GetText("Status_PreviewingTrack")}{trackInfo.Number}";
+        BtnHomePlayback.Content = GetText("Status_Playing", Path.GetFileName(trackInfo.FilePath) ?? $"Track {trackInfo.Number}");
         if (BtnHomePlayback != null) BtnHomePlayback.IsVisible = true;
     });
 }
@@ -677,7 +678,7 @@ private void ClearOldPreviewCache(int currentTrackNum)
                         else modeStr = "multich";
                         
                         string outDir = !string.IsNullOrEmpty(_customOutputDir) ? _customOutputDir
-                            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "SACD_Extract");
+                            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify), "SACD_Extract");
                         try 
                         { 
                             if (!Directory.Exists(outDir)) 
