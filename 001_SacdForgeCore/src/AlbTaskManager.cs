@@ -49,14 +49,11 @@ namespace SacdForge.Core
                         new[] { "-i", dsf, "-ar", "88200", "-c:a", "pcm_s24le", Path.ChangeExtension(dsf, ".wav") },
                         null, CancellationToken.None);
                     if (exitCode != 0) Console.WriteLine($"❌ [PREVIEW] ffmpeg: {message}");
+                    File.Delete(dsf);
                 }
                 catch (Exception ex)
                 {
                     Console.WriteLine($"❌ [PREVIEW] {ex.Message}");
-                }
-                finally
-                {
-                    File.Delete(dsf);
                 }
                 return;
             }
@@ -92,8 +89,6 @@ namespace SacdForge.Core
             if (area == null) return false;
             if (area.IsDst)
                 throw new NotSupportedException("This area is DST-compressed, which is not decoded here.");
-            if (trackNumber > area.Tracks.Count)
-                throw new ArgumentOutOfRangeException(nameof(trackNumber), $"The area has no track {trackNumber}.");
 
             using var dsf = new DsfWriter(dsfPath, area.Channels, area.SampleRate);
             for (int i = 0; i < area.Tracks.Count; i++)

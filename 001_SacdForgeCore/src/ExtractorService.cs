@@ -79,7 +79,7 @@ namespace SacdForge.Core
 
         internal static Disc ReadDisc(Stream iso)
         {
-            byte[] master = ReadSector(iso, 510);
+            byte[] master = iso.Length >= 511L * SectorSize ? ReadSector(iso, 510) : new byte[SectorSize];
             if (Ascii(master, 0, 8) != "SACDMTOC")
                 throw new InvalidDataException("Not an SACD disc image: no master TOC at sector 510.");
 

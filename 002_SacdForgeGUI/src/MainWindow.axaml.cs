@@ -154,7 +154,7 @@ public partial class MainWindow : Window
         {
             _elapsedSeconds = _playerService.GetCurrentPosition();
             TxtPlaybackTime.Text = TimeSpan.FromSeconds(_elapsedSeconds).ToString(@"mm\:ss");
-            ArcProgress.SweepAngle = _totalDuration > 0 ? Math.Min(360, 360 * _elapsedSeconds / _totalDuration) : 0;
+            ArcProgress.SweepAngle = Math.Min(360, 360 * _elapsedSeconds / _totalDuration);
             if (_elapsedSeconds >= _totalDuration) StopCurrentPlayback();
         };
         // ==========================================

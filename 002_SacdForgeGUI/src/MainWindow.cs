@@ -424,7 +424,7 @@ private async void OnPreviewFileClicked(object? sender, RoutedEventArgs e)
     }
 
     // Read while the file is sure to exist: stopping clears the preview folder in the background.
-    if (Bass.CurrentDevice == -1) _playerService.Initialize(192000);
+    _playerService.Initialize(192000);
     _totalDuration = await GetAudioDuration(actualFilePath);
 
     // Stopping happens only after the new preview file exists, so a failed preview leaves the

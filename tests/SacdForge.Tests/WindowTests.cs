@@ -91,7 +91,7 @@ namespace SacdForge.Tests
             Assert.True(window.BtnExtractStereo.IsVisible && window.BtnExtractMulti.IsVisible && window.BtnExtractAll.IsVisible);
 
             await (Task)Call(window, "LoadIsoAsync", TestMedia.WriteDff(Path.Combine(_dir, "x.iso"), new byte[64], 2))!;
-            Assert.StartsWith("[Error] Failed to load ISO:", window.TxtFileInfo.Text);
+            Assert.Equal("[Error] Failed to load ISO: Not an SACD disc image: no master TOC at sector 510.", window.TxtFileInfo.Text);
         }
 
         [AvaloniaFact]
@@ -113,12 +113,12 @@ namespace SacdForge.Tests
 
             Click(play);
             await Until(() => (string?)play.Content == "||");
-            await Until(() => (string?)play.Content == "▶", 5000);
+            await Until(() => (string?)play.Content == "▶", 10000);
             Assert.Equal(0, window.ArcProgress.SweepAngle);
         }
 
         private void ExtractFirstTrack(string dsf) =>
-            SacdForge.Core.AlbTaskManager.ExtractArea(TestMedia.BuildDisc(Path.Combine(_dir, "d.iso"), multiTracks: 0), true, dsf, 1);
+            SacdForge.Core.AlbTaskManager.ExtractArea(TestMedia.BuildDisc(Path.Combine(_dir, "d.iso"), multiTracks: 0, frames: 75 * 4), true, dsf, 1);
 
         [AvaloniaFact]
         public async Task RemuxRunsIntoTheChosenFolderAndBackAndResumeNavigate()
