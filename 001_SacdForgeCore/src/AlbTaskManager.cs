@@ -151,14 +151,15 @@ namespace SacdForge.Core
             {
                 if (source == null || !File.Exists(source))
                     throw new FileNotFoundException($"Source not found: {source ?? row.TrackName}");
-                if (Path.GetExtension(source).ToLower() == ".dff")
+                string extension = Path.GetExtension(source).ToLower();
+                if (extension == ".dff")
                 {
                     row.Status = "Remuxing...";
                     string target = Path.Combine(_outputDir, file.OutputPath);
                     Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                     await Task.Run(() => RemuxDffToDsf(source, target, percent => row.ProgressPercentage = percent));
                 }
-                else if (Path.GetExtension(source).ToLower() != ".dsf")
+                else if (extension != ".dsf")
                 {
                     throw new NotSupportedException($"Not a DSD file: {Path.GetFileName(source)}");
                 }

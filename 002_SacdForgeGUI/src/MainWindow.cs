@@ -266,9 +266,7 @@ private void StopCurrentPlayback()
 
     if (_currentPlayingButton != null)
     {
-        _currentPlayingButton.Content = "▶";
-        _currentPlayingButton.Foreground = SolidColorBrush.Parse("#E0E0E0");
-        _currentPlayingButton.IsEnabled = true; // 解锁按钮
+        RestoreButtonState(_currentPlayingButton, _currentPreviewTrackNum); // 解锁按钮
     }
     _currentPlayingButton = null;
     _currentPreviewCts?.Dispose();
