@@ -54,7 +54,7 @@ namespace SacdForge.Core
 
                 if (_stream != 0)
                 {
-                    Bass.ChannelSetAttribute(_stream, ChannelAttribute.Pitch, 6f);
+                    Bass.ChannelSetAttribute(_stream, ChannelAttribute.DSDGain, 6f);
                     Console.WriteLine($"✅ [PLAYER] DSD 流创建成功: {Path.GetFileName(filePath)}");
                 }
                 else

@@ -318,11 +318,11 @@ namespace SacdForge.GUI
             });
 
             // `IsProcessing` is a class added and removed in code elsewhere. It turns the
-            // template's `Border` red, and the next style pulses the whole button's opacity
+            // template's `ContentPresenter` red, and the next style pulses the whole button's opacity
             // between 0.6 and 1 once per second.
-            Styles.Add(new Style(x => x.OfType<Button>().Class("IsProcessing").Template().OfType<Border>())
+            Styles.Add(new Style(x => x.OfType<Button>().Class("IsProcessing").Template().OfType<ContentPresenter>())
             {
-                Setters = { new Setter(Border.BackgroundProperty, Hex("#B71C1C")) }
+                Setters = { new Setter(ContentPresenter.BackgroundProperty, Hex("#B71C1C")) }
             });
             Styles.Add(new Style(x => x.OfType<Button>().Class("IsProcessing"))
             {
@@ -479,7 +479,8 @@ namespace SacdForge.GUI
                 VerticalAlignment = VerticalAlignment.Center,
                 Cursor = HandCursor(),
                 IsVisible = false,
-                Content = homeLabel
+                // The label shows the caption that code sets as Content.
+                ContentTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => homeLabel, true)
             }, "BtnHomePlayback");
             BtnHomePlayback.Classes.Add("AmberAction");
             leftPanel.Children.Add(BtnHomePlayback);

@@ -363,9 +363,9 @@ public partial class MainWindow : Window
 
         string ext = Path.GetExtension(dragPath).ToUpper();
         string fileName = Path.GetFileNameWithoutExtension(dragPath);
-        // Reads the size before the extension check, so a file that cannot be reached throws here,
-        // outside the try block below.
-        long fileSize = new FileInfo(dragPath).Length;
+        // Reads the size before the extension check; a folder or a file that is gone counts as 0,
+        // so the checks below report it instead of throwing outside the try block.
+        long fileSize = File.Exists(dragPath) ? new FileInfo(dragPath).Length : 0;
 
         bool isIso = ext == ".ISO";
         bool isDsf = ext == ".DSF";
@@ -435,6 +435,10 @@ public partial class MainWindow : Window
                 CardMatrix.IsVisible = false;
                 DashboardPanel.IsVisible = true;
                 ActionSelectionArea.IsVisible = false;
+                // Files and mode from an earlier drop are dropped: the disc's tracks replace them.
+                _selectedFiles.Clear();
+                _isFlacMode = false;
+                _isDffMode = false;
 
                 // Extraction runs off the UI thread; the code after the await resumes on the
                 // dispatcher, so the control updates below stay on the UI thread.
@@ -493,7 +497,7 @@ public partial class MainWindow : Window
                 else
                 {
                     // ⚡ FLAC 缺失兜底
-                    var rescueFlacs = cachedWavs.Where(f => Path.GetExtension(f).ToUpper() == ".FLAC").ToList();
+                    var rescueFlacs = cachedFlacs.Where(f => Path.GetExtension(f).ToUpper() == ".FLAC").ToList();
                     if (rescueFlacs.Count > 0)
                     {
                         _selectedFiles.AddRange(rescueFlacs);
@@ -564,9 +568,7 @@ public partial class MainWindow : Window
                     _selectedFiles.Add(dragPath);
 
                 TxtFileInfo.Text = $"🎧 Target DSF: {fileName}.dsf";
-                // The count passed here includes zero-length DSFs, so it can be larger than the
-                // number of files actually queued.
-                TxtProgressDetail.Text = GetText("Msg_ExtractedTracksSuccess", cachedDsfs.Count);
+                TxtProgressDetail.Text = GetText("Msg_ExtractedTracksSuccess", validDsfs.Count);
                 TxtProgressDetail.Foreground = Brushes.SpringGreen;
             }
         }

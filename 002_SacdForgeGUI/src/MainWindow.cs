@@ -249,6 +249,8 @@ private void StopCurrentPlayback()
     // 异步强制删除缓存文件夹
     Task.Run(async () => {
         await Task.Delay(200); 
+        // A preview started since the stop plays from this folder, so the folder stays.
+        if (_currentPreviewCts != null) return;
         try {
             string tempDir = InternalEngineManager.PreviewTempDir;
             if (Directory.Exists(tempDir)) {
@@ -435,8 +437,8 @@ private async void OnPreviewFileClicked(object? sender, RoutedEventArgs e)
     if (ArcProgress != null) ArcProgress.SweepAngle = 0;
     if (TxtPlaybackTime != null) TxtPlaybackTime.Text = "00:00";
 
-    // Runs after StopCurrentPlayback, whose delayed background task can still wipe the whole
-    // preview folder, including this track's files.
+    // Runs after StopCurrentPlayback, whose delayed wipe of the preview folder is skipped once
+    // this preview has started.
     ClearOldPreviewCache(trackInfo.Number);
     _currentPlayingButton = btn;
 
@@ -478,7 +480,7 @@ private void ClearOldPreviewCache(int currentTrackNum)
     // 后台清理其他曲目的预览缓存，仅保留当前曲目
     Task.Run(() => {
         try {
-            string tempDir = InternalEngineManager.PreviewTempDir;
+            string tempDir = Path.Combine(InternalEngineManager.PreviewTempDir, "previews");
             if (!Directory.Exists(tempDir)) return;
 
             string keepFolder = $"T{currentTrackNum:D2}";
@@ -658,8 +660,8 @@ private void ClearOldPreviewCache(int currentTrackNum)
                 {
                     // Polls the tracker dictionary every 200 ms and marshals the refresh onto the
                     // UI thread, because workers write progress from pool threads; it is disposed
-                    // only after both processing branches finish.
-                    var dashboardTimer = new System.Threading.Timer(_ => 
+                    // when this task ends, however it ends.
+                    using var dashboardTimer = new System.Threading.Timer(_ => 
                     {
                         Avalonia.Threading.Dispatcher.UIThread.Post(() => UpdateUiFromTrackers(trackerDictionary, uiElements));
                     }, null, 0, 200);
@@ -726,8 +728,8 @@ private void ClearOldPreviewCache(int currentTrackNum)
                             });
                     }
 
-                    // Skipped if processing throws or is cancelled, in which case the timer keeps
-                    // firing until collected.
+                    // Stops the refresh once both branches finish; `using` also stops it when
+                    // processing throws or is cancelled.
                     dashboardTimer.Dispose();
                 });
                 UpdateUiFromTrackers(trackerDictionary, uiElements);

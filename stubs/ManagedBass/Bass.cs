@@ -21,7 +21,7 @@ namespace ManagedBass
 
     public enum ChannelAttribute
     {
-        Pitch
+        DSDGain
     }
 
     public enum Errors

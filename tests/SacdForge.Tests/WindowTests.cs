@@ -11,6 +11,9 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Media;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using SacdForge.GUI;
 using Xunit;
@@ -117,8 +120,56 @@ namespace SacdForge.Tests
             Assert.Equal(0, window.ArcProgress.SweepAngle);
         }
 
+        [AvaloniaFact]
+        public async Task ADiscPreviewKeepsItsFileAndNamesTheTrackOnTheHomeButton()
+        {
+            var window = Open();
+            await (Task)Call(window, "LoadIsoAsync", TestMedia.BuildDisc(Path.Combine(_dir, "disc.iso"), multiTracks: 0, frames: 75 * 4))!;
+            var play = PlayButtons(window)[0];
+
+            Click(play);
+            await Until(() => (string?)play.Content == "||");
+            await Task.Delay(500);
+
+            Assert.True(File.Exists(Path.Combine(InternalEngineManager.PreviewTempDir, "previews", "T01.wav")));
+            var label = window.BtnHomePlayback.GetVisualDescendants().OfType<TextBlock>().Single();
+            Assert.Equal(("■ Stop: Track 1", TextTrimming.CharacterEllipsis), (label.Text, label.TextTrimming));
+        }
+
         private void ExtractFirstTrack(string dsf) =>
             SacdForge.Core.AlbTaskManager.ExtractArea(TestMedia.BuildDisc(Path.Combine(_dir, "d.iso"), multiTracks: 0, frames: 75 * 4), true, dsf, 1);
+
+        private static void Drop(Border card, string path)
+        {
+            var storage = ((TopLevel)card.GetVisualRoot()!).StorageProvider;
+            IStorageItem? item = Directory.Exists(path) ? storage.TryGetFolderFromPathAsync(path).Result : storage.TryGetFileFromPathAsync(path).Result;
+            var data = new DataObject();
+            data.Set(DataFormats.Files, new IStorageItem[] { item! });
+            card.RaiseEvent(new DragEventArgs(DragDrop.DropEvent, data, card, new Point(), KeyModifiers.None));
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        [AvaloniaFact]
+        public async Task DropsOnTheCardsRefuseAFolderAndADiscReplacesTheFilesDroppedBefore()
+        {
+            var window = Open();
+            Drop(window.CardDsfToFlac, _dir);
+            Assert.Equal("Unsupported file: drop an .iso, .dsf or .dff", window.TxtFileInfo.Text);
+
+            string dsf = Path.Combine(_dir, "song.dsf");
+            ExtractFirstTrack(dsf);
+            Drop(window.CardDsfToFlac, dsf);
+            string name = $"drop{Guid.NewGuid():N}";
+            Drop(window.CardIsoToDsf, TestMedia.BuildDisc(Path.Combine(_dir, name + ".iso")));
+            await Until(() => window.ActionSelectionArea.IsVisible);
+
+            var queued = (List<string>)typeof(MainWindow).GetField("_selectedFiles", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
+            string stereo = Path.Combine(InternalEngineManager.CurrentTempDir, name + "_Stereo.dsf");
+            Assert.Contains(stereo, queued);
+            Assert.DoesNotContain(dsf, queued);
+            File.Delete(stereo);
+            File.Delete(Path.Combine(InternalEngineManager.CurrentTempDir, name + "_Multi.dsf"));
+        }
 
         [AvaloniaFact]
         public async Task RemuxRunsIntoTheChosenFolderAndBackAndResumeNavigate()
