@@ -179,9 +179,6 @@ namespace SacdForge.Core
         /// </summary>
         internal static void ReadTrackDsd(Stream iso, Area area, Track track, Action<byte[], int, int> write)
         {
-            if (area.IsDst)
-                throw new NotSupportedException("This area is DST-compressed, which is not decoded here.");
-
             bool started = false;
             for (uint lsn = track.Start; lsn <= area.AudioEnd; lsn++)
             {

@@ -423,10 +423,6 @@ private async void OnPreviewFileClicked(object? sender, RoutedEventArgs e)
         return;
     }
 
-    // Read while the file is sure to exist: stopping clears the preview folder in the background.
-    _playerService.Initialize(192000);
-    _totalDuration = await GetAudioDuration(actualFilePath);
-
     // Stopping happens only after the new preview file exists, so a failed preview leaves the
     // current one playing.
     StopCurrentPlayback();
@@ -447,6 +443,7 @@ private async void OnPreviewFileClicked(object? sender, RoutedEventArgs e)
     Bass.Stop();
     Bass.Free();
     _playerService.Initialize(192000);
+    _totalDuration = await GetAudioDuration(actualFilePath);
 
     _playerService.Play(actualFilePath);
 
