@@ -126,6 +126,8 @@ namespace SacdForge.Tests
             var window = Open();
             await (Task)Call(window, "LoadIsoAsync", TestMedia.BuildDisc(Path.Combine(_dir, "disc.iso"), multiTracks: 0, frames: 75 * 4))!;
             var play = PlayButtons(window)[0];
+            // An earlier test's stop empties the shared preview folder 200 ms after it.
+            await Task.Delay(300);
 
             Click(play);
             await Until(() => (string?)play.Content == "||");
