@@ -90,8 +90,8 @@ namespace SacdForge.Core
                 if (Ascii(text, 0, 8) == "SACDText")
                 {
                     var encoding = CharacterSet(master[136 + 2]);
-                    disc.Title = String(text, BigEndian(text, 16, 2), encoding);
-                    disc.Artist = String(text, BigEndian(text, 18, 2), encoding);
+                    disc.Title = TextAt(text, BigEndian(text, 16, 2), encoding);
+                    disc.Artist = TextAt(text, BigEndian(text, 18, 2), encoding);
                 }
             }
 
@@ -223,7 +223,7 @@ namespace SacdForge.Core
 
         private static string Ascii(byte[] data, int offset, int count) => Encoding.ASCII.GetString(data, offset, count);
 
-        private static string? String(byte[] sector, uint offset, Encoding encoding)
+        private static string? TextAt(byte[] sector, uint offset, Encoding encoding)
         {
             if (offset == 0 || offset >= sector.Length) return null;
             int end = Array.IndexOf(sector, (byte)0, (int)offset);

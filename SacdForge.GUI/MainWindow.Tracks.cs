@@ -348,20 +348,20 @@ private async void OnPreviewFileClicked(object? sender, RoutedEventArgs e)
 
     // 1. 创建新的管家与子路径
     var albmgr = new AlbTaskManager();
-    string emptyOutDir = string.Empty;
+    string previewDir = string.Empty;
     try { 
-        emptyOutDir = InternalEngineManager.PreviewTempDir;
-        if (!Directory.Exists(emptyOutDir)) Directory.CreateDirectory(emptyOutDir); 
+        previewDir = InternalEngineManager.PreviewTempDir;
+        if (!Directory.Exists(previewDir)) Directory.CreateDirectory(previewDir); 
     } catch { }
 
     // 🚀 标准化子路径：如 "previews/T07"
-    string currentTrackSubpath = Path.Combine(emptyOutDir, "previews", $"T{trackInfo.Number:D2}");
-    string AlbConfigPath = Path.Combine(currentTrackSubpath, "config.alb");
+    string currentTrackSubpath = Path.Combine(previewDir, "previews", $"T{trackInfo.Number:D2}");
+    string albConfigPath = Path.Combine(currentTrackSubpath, "config.alb");
     
     // 2. 提前注入：切播瞬间先生成 .alb 配置
     if (_currentAlbumInfo != null)
     {
-        _currentAlbumInfo.GenerateAlbFiles(AlbConfigPath); 
+        _currentAlbumInfo.GenerateAlbFiles(albConfigPath); 
     }
 
     // 3. 扫描 .alb 内容并获取时长
@@ -369,10 +369,10 @@ private async void OnPreviewFileClicked(object? sender, RoutedEventArgs e)
 
     // The .alb config is scanned for the first "=" entry under [Track]; if it names a .dsf or
     // .dff, that file under the preview folder is played directly.
-    if (File.Exists(AlbConfigPath))
+    if (File.Exists(albConfigPath))
     {
         try {
-            string[] lines = File.ReadAllLines(AlbConfigPath);
+            string[] lines = File.ReadAllLines(albConfigPath);
             bool isTrackSection = false;
 
             foreach (string line in lines)
@@ -396,7 +396,7 @@ private async void OnPreviewFileClicked(object? sender, RoutedEventArgs e)
                         
                         if (Path.GetExtension(fileName).ToLower() == ".dsf" || Path.GetExtension(fileName).ToLower() == ".dff")
                         {
-                            actualFilePath = Path.Combine(emptyOutDir, "previews", fileName);
+                            actualFilePath = Path.Combine(previewDir, "previews", fileName);
                         }
 
                         MainWindow.InitialDuration = GetFFmpegDurationFromLine(trimmed);
@@ -411,8 +411,8 @@ private async void OnPreviewFileClicked(object? sender, RoutedEventArgs e)
    if (actualFilePath.Length < 4 || !File.Exists(actualFilePath)) {
         // 🛑 不调用 SplitExtractor 或 FLAC.exe！
         // 直接通过 PreviewTask 生成【WAV】预览，保证 UI 绝对秒出
-        await albmgr.PreviewTask(_currentAlbumInfo, _currentFilePath, emptyOutDir, trackInfo.Number, "wav");
-        actualFilePath = Path.Combine(emptyOutDir, "previews", $"T{trackInfo.Number:D2}.wav");
+        await albmgr.PreviewTask(_currentAlbumInfo, _currentFilePath, previewDir, trackInfo.Number, "wav");
+        actualFilePath = Path.Combine(previewDir, "previews", $"T{trackInfo.Number:D2}.wav");
     }
 
     if (!File.Exists(actualFilePath)) {
@@ -538,7 +538,7 @@ private void ClearOldPreviewCache(int currentTrackNum)
             ConcurrentDictionary<int, ExtractionTaskInfo> dict,
             Dictionary<int, (ProgressBar, TextBlock)> ui)
         {
-            var isCdda = _currentAlbumInfo != null;
+            var isDisc = _currentAlbumInfo != null;
             
             TrackGrid.Children.Clear();
             dict.Clear();
@@ -547,7 +547,7 @@ private void ClearOldPreviewCache(int currentTrackNum)
             int totalTracks = 0;
             int multiStart = 0;
 
-            if (isCdda)
+            if (isDisc)
             {
                 if (extractStereo && extractMulti)
                 {
@@ -570,7 +570,7 @@ private void ClearOldPreviewCache(int currentTrackNum)
                 string trackName;
                 string suffix = "";
 
-                if (isCdda)
+                if (isDisc)
                 {
                     int actualTrackNum = i;
                     // multiStart stays 0 unless both modes are chosen, so single-mode runs use the
@@ -594,7 +594,7 @@ private void ClearOldPreviewCache(int currentTrackNum)
                 
                 // Tracker keys are row numbers starting at 1 and match the keys in ui, which
                 // UpdateUiFromTrackers relies on to find each row's controls.
-                dict[i] = new ExtractionTaskInfo { TrackNumber = i, TrackName = trackName, Status = "Waiting...", SourcePath = isCdda ? null : _selectedFiles![i - 1] };
+                dict[i] = new ExtractionTaskInfo { TrackNumber = i, TrackName = trackName, Status = "Waiting...", SourcePath = isDisc ? null : _selectedFiles![i - 1] };
                 
                 var container = new StackPanel { Spacing = 5, Margin = new Thickness(15, 8) };
                 
@@ -689,14 +689,14 @@ private void ClearOldPreviewCache(int currentTrackNum)
                     // 真正开始转换的是 FLAC 后处理或 DSD Remux
                     if (_isFlacMode) 
                     {
-                        var flacTask = await albmgr.ProcessFlacPostProcessAsync(
+                        var flacResult = await albmgr.ProcessFlacPostProcessAsync(
                             trackerDictionary, 
                             maxConcurrencyPerTask, 
                             exportStereo, 
                             exportMulti, 
                             cancelToken);
                         
-                        lock (exitCodeBag) exitCodeBag.Add((uint)flacTask.exitCode);
+                        lock (exitCodeBag) exitCodeBag.Add((uint)flacResult.exitCode);
                     }
                     else
                     {

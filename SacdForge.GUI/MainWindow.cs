@@ -407,17 +407,17 @@ public partial class MainWindow : Window
                 bool isMultiGuaranteed = File.Exists(multiFile);
                 // Only the ISO→FLAC card skips extraction unconditionally; the other ISO card
                 // skips only when both cached DSF outputs already exist in the temp directory.
-                bool isB01 = sourceName == "CardIsoToFlac";
+                bool isIsoToFlacCard = sourceName == "CardIsoToFlac";
 
                 // 【只有 ISO→FLAC 卡片，或者双轨产物齐备的情况下】，直接跳过分派引擎，瞬间切入控制台
-                if (isB01 || (isStereoGuaranteed && isMultiGuaranteed))
+                if (isIsoToFlacCard || (isStereoGuaranteed && isMultiGuaranteed))
                 {
                     _selectedFiles.Clear();
                     // For the FLAC card both paths are added even if the files are absent, so
                     // later steps must handle a listed path that does not exist yet.
-                    if (isB01 || isStereoGuaranteed) _selectedFiles.Add(stereoFile);
-                    if (isB01 || isMultiGuaranteed) _selectedFiles.Add(multiFile);
-                    _isFlacMode = isB01;
+                    if (isIsoToFlacCard || isStereoGuaranteed) _selectedFiles.Add(stereoFile);
+                    if (isIsoToFlacCard || isMultiGuaranteed) _selectedFiles.Add(multiFile);
+                    _isFlacMode = isIsoToFlacCard;
                     _isDffMode = false;
                     
                     TxtFileInfo.Text = $"📀 ISO Contents: {cleanBaseName}.iso";
