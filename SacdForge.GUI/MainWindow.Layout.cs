@@ -13,7 +13,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows.Input;
-using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Presenters;
@@ -803,8 +802,8 @@ namespace SacdForge.GUI
             };
             Grid.SetColumn(playback, 1);
 
-            // The column count must match the number of bars created below. If they differ, the
-            // bars wrap onto a second row inside the fixed 60 px height.
+            // One bar is created below for each column, so the bars fill a single row inside the
+            // fixed 60 px height.
             SpectrumGrid = Named(scope, new UniformGrid
             {
                 Height = 60,
@@ -814,7 +813,7 @@ namespace SacdForge.GUI
             }, "SpectrumGrid");
             // Bars are anchored at the bottom, so a height set elsewhere grows each bar upward.
             // With no height set, a bar collapses to nothing.
-            for (var i = 0; i < 10; i++)
+            for (var i = 0; i < SpectrumGrid.Columns; i++)
             {
                 SpectrumGrid.Children.Add(new Rectangle
                 {

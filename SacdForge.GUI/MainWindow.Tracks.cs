@@ -298,7 +298,7 @@ private async Task<double> GetAudioDuration(string filePath)
             int handle = 0;
             string ext = System.IO.Path.GetExtension(filePath).ToLower();
 
-            // 1. 动态选择解码器来“读取”时长
+            // 动态选择解码器来“读取”时长
             if (ext == ".dsf" || ext == ".dff") {
                 handle = ManagedBass.Dsd.BassDsd.CreateStream(filePath, 0, 0, ManagedBass.BassFlags.Decode);
             } 
@@ -346,7 +346,7 @@ private async void OnPreviewFileClicked(object? sender, RoutedEventArgs e)
         btn.Cursor = new Cursor(StandardCursorType.Arrow);
     });
 
-    // 1. 创建新的管家与子路径
+    // 创建新的管家与子路径
     var albmgr = new AlbTaskManager();
     string previewDir = string.Empty;
     try { 
@@ -358,13 +358,13 @@ private async void OnPreviewFileClicked(object? sender, RoutedEventArgs e)
     string currentTrackSubpath = Path.Combine(previewDir, "previews", $"T{trackInfo.Number:D2}");
     string albConfigPath = Path.Combine(currentTrackSubpath, "config.alb");
     
-    // 2. 提前注入：切播瞬间先生成 .alb 配置
+    // 提前注入：切播瞬间先生成 .alb 配置
     if (_currentAlbumInfo != null)
     {
         _currentAlbumInfo.GenerateAlbFiles(albConfigPath); 
     }
 
-    // 3. 扫描 .alb 内容并获取时长
+    // 扫描 .alb 内容并获取时长
     string actualFilePath = trackInfo.FilePath ?? string.Empty;
 
     // The .alb config is scanned for the first "=" entry under [Track]; if it names a .dsf or
@@ -651,7 +651,7 @@ private void ClearOldPreviewCache(int currentTrackNum)
                 int maxConcurrencyPerTask = 16;
                 // Remux parallelism is capped at 4, or fewer on machines with fewer cores.
                 int taskConcurrency = Math.Min(Environment.ProcessorCount, 4);
-                var exitCodeBag = new ConcurrentBag<uint>();
+                var exitCodeBag = new ConcurrentBag<int>();
 
                 await Task.Run(async () =>
                 {
@@ -696,7 +696,7 @@ private void ClearOldPreviewCache(int currentTrackNum)
                             exportMulti, 
                             cancelToken);
                         
-                        lock (exitCodeBag) exitCodeBag.Add((uint)flacResult.exitCode);
+                        lock (exitCodeBag) exitCodeBag.Add(flacResult.exitCode);
                     }
                     else
                     {
@@ -721,7 +721,7 @@ private void ClearOldPreviewCache(int currentTrackNum)
                                     trackerDictionary, 
                                     maxConcurrencyPerTask);
                                 
-                                lock (exitCodeBag) exitCodeBag.Add((uint)result.exitCode);
+                                lock (exitCodeBag) exitCodeBag.Add(result.exitCode);
                             });
                     }
 
@@ -734,7 +734,7 @@ private void ClearOldPreviewCache(int currentTrackNum)
                 // Any non-zero exit code from any track, FLAC or remux, raises a single error
                 // message for the whole run.
                 if (exitCodeBag.Any(code => code != 0))
-                    Avalonia.Threading.Dispatcher.UIThread.Post(() => ShowError($"Compile failed"));
+                    Avalonia.Threading.Dispatcher.UIThread.Post(() => ShowError("Compile failed"));
             });
         }
 
