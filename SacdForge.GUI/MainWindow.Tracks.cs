@@ -310,8 +310,8 @@ private async Task<double> GetAudioDuration(string filePath)
             }
             
             if (handle != 0) {
-                long pos = ManagedBass.Bass.ChannelGetLength(handle);
-                double seconds = ManagedBass.Bass.ChannelBytes2Seconds(handle, pos);
+                long length = ManagedBass.Bass.ChannelGetLength(handle);
+                double seconds = ManagedBass.Bass.ChannelBytes2Seconds(handle, length);
                 // The decode stream exists only to measure length and is freed straight away.
                 ManagedBass.Bass.StreamFree(handle);
                 return seconds;
